@@ -37,7 +37,7 @@ public static class ViperErofsApi
 
     public static PatchResult RemoveApks(string image, string apksFile)
     {
-        var names = File.ReadAllLines(apksFile).Select(l => l.Trim()).Select(l => l.EndsWith(".apk") ? l[..^4] : l).ToHashSet();
+        var names = File.ReadAllLines(apksFile).Select(l => l.Trim()).Where(l => l != "").Select(l => l.EndsWith(".apk") ? l[..^4] : l).ToHashSet();
         return Patch(image, ".apk", f =>
         {
             var name = Path.GetFileNameWithoutExtension(f);
