@@ -44,7 +44,7 @@ public class ProgramTests
     string Extract(string raw)
     {
         File.WriteAllBytes("part", File.ReadAllBytes(raw)[0x100000..]);
-        Run("fsck.erofs", "--extract=" + "x", "part");
+        Run("fsck.erofs", "--extract=x", "part");
         return "x";
     }
 
